@@ -149,7 +149,7 @@ namespace MelviRix.BlockFile
                 {
                     try
                     {
-                        using (Stream fs = File.OpenWrite(dstFilePath))
+                        using (Stream fs = File.Create(dstFilePath))
                         {
                             fs.Write(dat, 0, dat.Length);
                         }
@@ -204,7 +204,7 @@ namespace MelviRix.BlockFile
             {
                 dat = File.ReadAllBytes(srcFilePath);
             }
-            return WriteBlock(fileName, dat);
+            return dat != null && WriteBlock(fileName, dat);
         }
         
         public static bool IsWDFFile(byte[] header)

@@ -89,7 +89,7 @@ namespace MelviRix.BlockFile
         public static bool DeleteFile(string filePath)
         {
             bool ret = false;
-            if (isBlockFile)
+            if (isBlockFile && blockFile.IsFileOpened)
             {
                 ret = blockFile.DeleteBlock(GetFileName(filePath));
             }

@@ -206,6 +206,41 @@ namespace MelviRix.BlockFile.Tests
 
     public class ErrorPathTests : TempFolderTest
     {
+        [Fact]
+        public void MissingSourceFileLeavesContainerIntact()
+        {
+            string container = Path.Combine(dir, "c.WDF");
+            Assert.True(BlockFileTool.Open(container));
+            Assert.True(BlockFileTool.WriteFile(MakeFile("a.txt", "a")));
+            Assert.False(BlockFileTool.WriteFile(Path.Combine(dir, "missing.txt")));
+            Assert.Equal(new[] { "a.txt" }, BlockFileTool.GetFileNameList());
+            BlockFileTool.Close();
+
+            Assert.True(BlockFileTool.Open(container));
+            Assert.Equal(new[] { "a.txt" }, BlockFileTool.GetFileNameList());
+        }
+
+        [Fact]
+        public void ExtractOverLongerFileLeavesNoTail()
+        {
+            Assert.True(BlockFileTool.Open(Path.Combine(dir, "c.WDF")));
+            Assert.True(BlockFileTool.WriteFile("a.txt", Encoding.ASCII.GetBytes("AAAA")));
+            string dst = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "out")).FullName, "a.txt");
+            File.WriteAllText(dst, "0123456789");
+            Assert.True(BlockFileTool.ReadFile(dst));
+            Assert.Equal("AAAA", File.ReadAllText(dst));
+        }
+
+        [Fact]
+        public void DeleteFileAfterCloseDeletesFromDisk()
+        {
+            Assert.True(BlockFileTool.Open(Path.Combine(dir, "c.WDF")));
+            BlockFileTool.Close();
+            string plain = MakeFile("plain.txt", "p");
+            Assert.True(BlockFileTool.DeleteFile(plain));
+            Assert.False(File.Exists(plain));
+        }
+
         // A head whose size is below the 64-byte head itself is refused.
         [Fact]
         public void HeadSmallerThanItselfFailsToOpen()

@@ -57,8 +57,10 @@ namespace MelviRix.BlockFile
             data = null;
             try
             {
+                long pos = reader.BaseStream.Position;
                 reader.BaseStream.Seek(BlockPos + BlockHeadSize, SeekOrigin.Begin);
                 data = reader.ReadBytes((int)(BlockSize - BlockHeadSize));
+                reader.BaseStream.Seek(pos, SeekOrigin.Begin);
                 ret = true;
             }
             catch (Exception ex)

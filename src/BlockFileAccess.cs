@@ -26,7 +26,7 @@ namespace MelviRix.BlockFile
             bool ret = true;
             try
             {
-                fileBlocks.Clear();
+                Close();
                 stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
                 binaryWriter = new BinaryWriter(stream, Encoding.UTF8);
                 binaryReader = new BinaryReader(stream, Encoding.UTF8);
@@ -50,6 +50,10 @@ namespace MelviRix.BlockFile
             {
                 ret = false;
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("Failed to Open in BlockFileAccess. Path:{0}, Exception:{1}", path, ex.ToString()));
+            }
+            if (!ret && stream != null)
+            {
+                stream.Close();
             }
             return ret;
         }
@@ -188,7 +192,7 @@ namespace MelviRix.BlockFile
         {
             bool ret = false;
 
-            if (IsFileOpened)
+            if (IsFileOpened && data != null)
             {
                 BlockFile newBlock = new BlockFile();
                 ret = newBlock.Write(binaryWriter, fileName, data);
@@ -204,7 +208,7 @@ namespace MelviRix.BlockFile
             {
                 dat = File.ReadAllBytes(srcFilePath);
             }
-            return dat != null && WriteBlock(fileName, dat);
+            return WriteBlock(fileName, dat);
         }
         
         public static bool IsWDFFile(byte[] header)

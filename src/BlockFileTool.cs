@@ -275,18 +275,19 @@ namespace MelviRix.BlockFile
         public static bool IsiPQWDFFile(string filePath)
         {
             bool ret = false;
+            BlockFileAccess wdfFile = new BlockFileAccess();
             ret = IsXVWDFFile(filePath);
             if(ret)
             {
-                ret = File.Exists(filePath) && blockFile.Open(filePath);
+                ret = File.Exists(filePath) && wdfFile.Open(filePath);
             }
             if(ret)
             {
-                ret = blockFile.GetFileNameList().Count > 1;
+                ret = wdfFile.GetFileNameList().Count > 1;
             }
-            if(ret && blockFile.IsFileOpened)
+            if(wdfFile.IsFileOpened)
             {
-                blockFile.Close();
+                wdfFile.Close();
             }
             return ret;
         }

@@ -148,6 +148,11 @@ namespace MelviRix.BlockFile.Tests
             Assert.Equal("ok", Encoding.ASCII.GetString(back));
             Assert.True(BlockFileTool.ReadData("%WDF", out back));
             Assert.Equal(head.ToArray().Skip(64), back);
+
+            // A read leaves the write position where it was: the block after the one read stays.
+            Assert.True(BlockFileTool.WriteFile("more.txt", Encoding.ASCII.GetBytes("more")));
+            Assert.True(BlockFileTool.ReadData("result.txt", out back));
+            Assert.Equal("ok", Encoding.ASCII.GetString(back));
         }
 
         // An XVWDF head: %WDF, its own size as Int32 at 4, XVWDF at 32; then sub-blocks up to FeND, sizes as they are.
@@ -213,6 +218,7 @@ namespace MelviRix.BlockFile.Tests
             Assert.True(BlockFileTool.Open(container));
             Assert.True(BlockFileTool.WriteFile(MakeFile("a.txt", "a")));
             Assert.False(BlockFileTool.WriteFile(Path.Combine(dir, "missing.txt")));
+            Assert.False(BlockFileTool.WriteFile("b.txt", (byte[])null));
             Assert.Equal(new[] { "a.txt" }, BlockFileTool.GetFileNameList());
             BlockFileTool.Close();
 

@@ -7,7 +7,7 @@ namespace MelviRix.BlockFile
 {
     class WDFBlockFile : BlockFile
     {
-        private bool isBigEndian = false;
+        private bool isLittleEndian = false;
 
         public WDFBlockFile() : base()
         { }
@@ -21,7 +21,7 @@ namespace MelviRix.BlockFile
                 byte[] headBuf = reader.ReadBytes(BlockHeadSize);
 
                 BlockName = Encoding.ASCII.GetString(headBuf, 0, 4);
-                isBigEndian = ((headBuf[4] == 0x40) ? true : false);
+                isLittleEndian = ((headBuf[4] == 0x40) ? true : false);
 
                 Int64 nTotalSize = 64;
                 string blockMark = "";
@@ -54,20 +54,20 @@ namespace MelviRix.BlockFile
             blockSize += 12;
             blockMark = Encoding.ASCII.GetString(headBuf, 0, 4);
             Int64 subSize = BitConverter.ToInt64(headBuf, 4);
-            if (!isBigEndian)
+            if (!isLittleEndian)
             {
-                subSize = Convert(subSize);
+                subSize = ReverseBytes(subSize);
             }
             blockSize += subSize + 4;
             reader.BaseStream.Seek(blockSize - 12, SeekOrigin.Current);
         }
 
-        static Int64 Convert(Int64 value)
+        static Int64 ReverseBytes(Int64 value)
         {
-            return BitConverter.ToInt64(Convert(BitConverter.GetBytes(value)), 0);
+            return BitConverter.ToInt64(ReverseBytes(BitConverter.GetBytes(value)), 0);
         }
 
-        static byte[] Convert(byte[] value)
+        static byte[] ReverseBytes(byte[] value)
         {
             int number_of_bytes = value.Length;
 

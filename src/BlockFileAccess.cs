@@ -71,8 +71,7 @@ namespace MelviRix.BlockFile
                     if (truncate)
                     {
                         // 删除尾部内容
-                        long pos = stream.Position;
-                        stream.SetLength(pos);
+                        stream.SetLength(stream.Position);
                     }
 
                     binaryReader.Close();

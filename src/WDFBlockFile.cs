@@ -21,9 +21,9 @@ namespace MelviRix.BlockFile
                 byte[] headBuf = reader.ReadBytes(BlockHeadSize);
 
                 BlockName = Encoding.ASCII.GetString(headBuf, 0, 4);
-                isLittleEndian = ((headBuf[4] == 0x40) ? true : false);
+                isLittleEndian = headBuf[4] == 0x40;
 
-                Int64 nTotalSize = 64;
+                Int64 nTotalSize = BlockHeadSize;
                 string blockMark = "";
                 Int64 blockSize = 0;
                 do
